@@ -43,12 +43,12 @@ namespace IxneMex
         }
         /// <summary>
         /// Accepts only absolute local paths. UNC paths are rejected, as is a drive-relative root
-        /// like "C:", whose root is shorter than 3 characters. The whole existing ancestor chain is
+        /// like "C:" on Windows, whose root is shorter than 3 characters. The whole existing ancestor chain is
         /// walked, and any reparse point (symlink or junction) anywhere above the path is rejected.
         /// </summary>
         static void Safe(string path)
         {
-            if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal) || Path.GetPathRoot(path).Length < 3)
+            if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal) || Path.DirectorySeparatorChar == '\\' && Path.GetPathRoot(path).Length < 3)
                 throw new InvalidOperationException("Нужен абсолютный локальный путь.");
             string current = Path.GetFullPath(path);
             while (!string.IsNullOrEmpty(current))
@@ -295,8 +295,8 @@ namespace IxneMex
             {
                 using (FileStream file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { file.Write(bytes, 0, bytes.Length); file.Flush(true); }
                 // Copies the ACL of the current file, so the replacement keeps the same
-                // permissions.
-                File.SetAccessControl(temp, File.GetAccessControl(path));
+                // permissions where the platform has ACLs.
+                SafeFiles.CopyAccessControl(path, temp);
                 Safe(path);
                 if (Convert.ToBase64String(File.ReadAllBytes(path)) != Convert.ToBase64String(expected))
                     throw new InvalidOperationException("Навык изменился во время обновления. Файл сохранён.");
@@ -334,7 +334,7 @@ namespace IxneMex
             {
                 using (FileStream output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    if (exists) File.SetAccessControl(temp, File.GetAccessControl(path));
+                    if (exists) SafeFiles.CopyAccessControl(path, temp);
                     output.Write(bytes, 0, bytes.Length); output.Flush(true);
                 }
                 if (beforeCommit != null) beforeCommit();

@@ -324,7 +324,7 @@ namespace IxneMex
             // overwritten.
             snapshot.Stable();
             var bytes = new UTF8Encoding(false, true).GetBytes(repaired);
-            GlobalSkills.WriteSnapshot(snapshot.SourcePath, bytes, snapshot.Source);
+            GlobalSkills.WriteSnapshot(snapshot.SourcePath, bytes, snapshot.Source, null);
             // Rechecks the files against the bytes just written, so a change by another writer
             // between the write and this check still surfaces as MCP_CONFIGURATION_CHANGED instead
             // of a false success.

@@ -94,9 +94,9 @@ namespace IxneMex
         public static bool PrepareFiles(string id,string target,System.Collections.Generic.Dictionary<string,byte[]> files)
         {
             ValidateProfile(id);
-            // UNC paths and roots shorter than "C:\" are refused, so only local drive paths get
-            // through.
-            if(string.IsNullOrWhiteSpace(target)||!Path.IsPathRooted(target)||target.StartsWith("\\\\",StringComparison.Ordinal)||Path.GetPathRoot(target).Length<3)
+            // UNC paths and, on Windows, roots shorter than "C:\" are refused, so only local paths
+            // get through.
+            if(string.IsNullOrWhiteSpace(target)||!Path.IsPathRooted(target)||target.StartsWith("\\\\",StringComparison.Ordinal)||Path.DirectorySeparatorChar=='\\'&&Path.GetPathRoot(target).Length<3)
                 throw new InvalidOperationException("Укажите абсолютный путь локальной рабочей папки.");
             target=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
             // Preparing into a drive root is refused, so the workspace is always its own folder.
@@ -190,7 +190,11 @@ namespace IxneMex
             // The named mutex in the Local namespace allows one wizard per session. Return code 2
             // signals that another instance is already open.
             bool created;using(var once=new System.Threading.Mutex(true,@"Local\AlretiaOpenCodeSetup-0.1",out created))
+            using(var shared=Type.GetType("Mono.Runtime")==null?null:new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),".alretia-setup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.ReadWrite))
             {
+                // Mono keeps named mutexes inside one process, so there a lock on this file, held
+                // until exit, also marks the open wizard.
+                try{shared?.Lock(0,1);}catch(IOException){created=false;}
                 if(!created){MessageBox.Show("Установщик Провода уже открыт.","Провод");return 2;}
                 try{Application.Run(new MainForm(new NativeSetupSystem()));return 0;}
                 catch{MessageBox.Show("Не удалось запустить мастер. Проверьте наличие .NET Framework 4.8 и повторите запуск.","Провод");return 1;}

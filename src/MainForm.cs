@@ -72,7 +72,7 @@ public sealed class MainForm : Form
         // The same button either cancels or closes. While busy it only requests cancellation and
         // disables itself until the run ends, and the finally block turns it back into a close
         // button.
-        cancel.Click += (_, _) => { if (busy) { operation?.Cancel(); cancel.Enabled = false; status.Text = "Останавливаем текущий этап…"; } else Close(); }; Controls.Add(cancel);
+        cancel.Click += (_, _) => { if (busy) { cancel.Enabled = false; status.Text = "Останавливаем текущий этап…"; operation?.Cancel(); } else Close(); }; Controls.Add(cancel);
         details.Text = "Сведения"; details.SetBounds(278, 708, 122, 28); details.FlatStyle = FlatStyle.Flat; details.FlatAppearance.BorderSize = 0; details.ForeColor = accent;
         details.Click += (_, _) => { using var dialog = new CapabilityDialog(clientPath != null, errorCode); dialog.ShowDialog(this); }; Controls.Add(details);
         profiles.Text = "Добавить направления и навыки"; profiles.SetBounds(430, 708, 486, 28); profiles.FlatAppearance.BorderSize = 0; profiles.Font = new Font(BrandFont.Family, 9); profiles.FlatStyle = FlatStyle.Flat; profiles.ForeColor = accent;
@@ -93,8 +93,8 @@ public sealed class MainForm : Form
         }
         // These values replace the size and minimum size set at the top of the constructor;
         // FitWorkingArea later shrinks them again to the screen once the form is shown.
-        ClientSize = new Size(960, 680);
         MinimumSize = new Size(480, 480);
+        ClientSize = new Size(960, 680);
         primary.TabIndex = 2;
         consent.TabIndex = 0;
         profiles.TabIndex = 3;
@@ -111,9 +111,9 @@ public sealed class MainForm : Form
             }
         }
         // The first predicate tells the layout whether the wizard has left its untouched initial
-        // state (busy, past Checking, an error, or a ready client); the second tells it whether
+        // state (busy, past Welcome, an error, or a ready client); the second tells it whether
         // the finished state is showing.
-        ResponsiveLayout.Configure(this, preview, mark, wordmark, platformLabel, headline, subline, steps, heading, description, status, progress, modelBadges, consent, consentDescription, primary, profiles, cancel, details, () => busy || workflow.Stage != SetupStage.Checking || errorCode != null || clientPath != null, () => clientPath != null);
+        ResponsiveLayout.Configure(this, preview, mark, wordmark, platformLabel, headline, subline, steps, heading, description, status, progress, modelBadges, consent, consentDescription, primary, profiles, cancel, details, () => busy || workflow.Stage != SetupStage.Welcome || errorCode != null || clientPath != null, () => clientPath != null);
         Shown += (_, _) => { FitWorkingArea(Screen.FromControl(this).WorkingArea); ShowExistingClient(); };
 
         // While a run is active, closing is refused. During installation only a hint is shown,
