@@ -10,6 +10,8 @@ for project in src/IxneMex.csproj stubs/alretia/alretia.csproj stubs/opencode/Op
   dotnet build "$root/$project" -c Release -nologo -v q >/dev/null || dotnet build "$root/$project" -c Release -nologo
 done
 gcc -shared -fPIC -O2 -o "$out/libkernel32.so" "$root/stubs/kernel32.c"
+# Windows always has the roaming profile folder (ApplicationData) that LaunchContext probes.
+mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
 
 # The stand-ins go where PayloadDownloader finds an already-downloaded file: the downloads folder,
 # under the last segment of the shipped URLs, pinned by their own SHA-256 and size.
