@@ -79,7 +79,7 @@ namespace IxneMex
             {
                 int top = px(compact ? 12 : 24), h = px(32), ww = TextWidth(wordmark), pw = TextWidth(platformLabel);
                 Put(wordmark, m, top, Math.Min(ww, right - m), h);
-                if (Math.Max(platformX, m + ww + Gap()) + pw <= right) Put(platformLabel, Math.Max(platformX, right - pw), top, right - Math.Max(platformX, right - pw), h);
+                if (right - pw >= Math.Max(platformX, m + ww + Gap())) Put(platformLabel, right - pw, top, pw, h);
                 return top + h + px(compact ? 8 : 20);
             }
 
