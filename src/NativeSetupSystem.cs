@@ -93,7 +93,7 @@ namespace IxneMex
 
         public async Task ConfigureAsync(string helper, InstalledClient client, CancellationToken token)
         {
-            var config = Path.Combine(GlobalSkills.ConfigDirectory(), "opencode.jsonc");
+            var directory = GlobalSkills.ConfigDirectory(); var config = Path.Combine(directory, "opencode.jsonc");
             var status = await RunHelperAsync(helper, "status", token);
             // An existing connection keeps its sign-in; only its model list is brought up to date.
             if (IntegrationRules.StatusConfigured(status.Code, status.Output)) UpdateModels(config);
@@ -107,7 +107,7 @@ namespace IxneMex
             else throw new SetupFailure("EXISTING_CONNECTION_CHECK_FAILED");
             try { ModelPreset.Apply(config, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ai.opencode.desktop"), helper); }
             catch (InvalidOperationException ex) { throw new SetupFailure("MODEL_PRESET_CONFLICT", SetupFailure.Describe("preset", ex)); }
-            try { GlobalSkills.ApplyCommon(GlobalSkills.ConfigDirectory()); }
+            try { GlobalSkills.ApplyCommon(directory); }
             catch (Exception ex) { throw new SetupFailure("CONFIGURATION_FAILED", SetupFailure.Describe("skills", ex)); }
         }
 
