@@ -153,8 +153,8 @@ namespace IxneMex
                 var count = await reader.ReadAsync(value, 0, 1)
                     .ConfigureAwait(false);
                 // End of stream before a newline means the helper exited or closed its output
-                // mid-handshake.
-                if (count == 0) throw new IOException();
+                // mid-handshake, or was killed on cancellation, which counts as a timeout.
+                if (count == 0) { token.ThrowIfCancellationRequested(); throw new IOException(); }
                 if (value[0] == '\n') return text.ToString();
                 // Caps a single response line at 2097152 characters, matching the serializer limit
                 // in Result.

@@ -96,7 +96,7 @@ namespace IxneMex
             ValidateProfile(id);
             // UNC paths and, on Windows, roots shorter than "C:\" are refused, so only local paths
             // get through.
-            if(string.IsNullOrWhiteSpace(target)||!Path.IsPathRooted(target)||target.StartsWith("\\\\",StringComparison.Ordinal)||Path.DirectorySeparatorChar=='\\'&&Path.GetPathRoot(target).Length<3)
+            if(string.IsNullOrWhiteSpace(target)||!Path.IsPathRooted(target)||target.Replace('/','\\').StartsWith("\\\\",StringComparison.Ordinal)||Path.DirectorySeparatorChar=='\\'&&Path.GetPathRoot(target).Length<3)
                 throw new InvalidOperationException("Укажите абсолютный путь локальной рабочей папки.");
             target=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
             // Preparing into a drive root is refused, so the workspace is always its own folder.
