@@ -48,7 +48,7 @@ namespace IxneMex
         /// </summary>
         static void Safe(string path)
         {
-            if (!Path.IsPathRooted(path) || path.StartsWith(@"\\", StringComparison.Ordinal) || Path.DirectorySeparatorChar == '\\' && Path.GetPathRoot(path).Length < 3)
+            if (!Path.IsPathRooted(path) || path.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal) || Path.DirectorySeparatorChar == '\\' && Path.GetPathRoot(path).Length < 3)
                 throw new InvalidOperationException("Нужен абсолютный локальный путь.");
             string current = Path.GetFullPath(path);
             while (!string.IsNullOrEmpty(current))
