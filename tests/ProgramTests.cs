@@ -78,11 +78,14 @@ namespace IxneMex.Tests
                     Assert.True(held);
                     // The second wizard is this process's own call of Main; its message box is
                     // closed as a user would close it.
-                    var timer = new System.Windows.Forms.Timer { Interval = 300 };
-                    timer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close(); };
-                    timer.Start();
-                    try { Assert.Equal(2, typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })); }
-                    finally { timer.Dispose(); }
+                    Ui.OnUiContext(() =>
+                    {
+                        var timer = new System.Windows.Forms.Timer { Interval = 300 };
+                        timer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close(); };
+                        timer.Start();
+                        try { Assert.Equal(2, typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })); }
+                        finally { timer.Dispose(); }
+                    });
                 }
                 finally { first.Kill(); first.WaitForExit(); }
             }

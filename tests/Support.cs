@@ -1,15 +1,17 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
-// The tests change process-wide environment variables and drive Windows Forms on their own thread.
+// The tests change process-wide environment variables and drive Windows Forms on one thread of their own.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IxneMex.Tests
@@ -84,14 +86,32 @@ namespace IxneMex.Tests
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        static Ui()
+        {
+            var thread = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+        }
         /// <summary>
-        /// Controls of the window run against the Windows Forms context, as in the program.
+        /// Controls of the window run against the Windows Forms context, as in the program, and all
+        /// on one thread: Mono posts that context's callbacks to the thread that first used it.
         /// </summary>
         public static void OnUiContext(Action test)
         {
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { test(); } finally { SynchronizationContext.SetSynchronizationContext(previous); }
+            ExceptionDispatchInfo failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                work.Add(() =>
+                {
+                    var previous = SynchronizationContext.Current;
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    try { test(); }
+                    catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+                    finally { SynchronizationContext.SetSynchronizationContext(previous); done.Set(); }
+                });
+                done.Wait();
+            }
+            failure?.Throw();
         }
     }
 

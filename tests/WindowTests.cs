@@ -100,13 +100,16 @@ namespace IxneMex.Tests
         [Fact]
         public void DetailsShowTheFailure()
         {
-            using (var dialog = new CapabilityDialog(false, "HASH_MISMATCH"))
+            Ui.OnUiContext(() =>
             {
-                var texts = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text).ToList();
-                Assert.Contains("Модели: не подключены.\n" + MainForm.ErrorText("HASH_MISMATCH") + "\nКод: HASH_MISMATCH", texts);
-            }
-            using (var dialog = new CapabilityDialog(true, null))
-                Assert.Contains("Модели: подключены.", dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text));
+                using (var dialog = new CapabilityDialog(false, "HASH_MISMATCH"))
+                {
+                    var texts = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text).ToList();
+                    Assert.Contains("Модели: не подключены.\n" + MainForm.ErrorText("HASH_MISMATCH") + "\nКод: HASH_MISMATCH", texts);
+                }
+                using (var dialog = new CapabilityDialog(true, null))
+                    Assert.Contains("Модели: подключены.", dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text));
+            });
         }
 
         [Fact]
