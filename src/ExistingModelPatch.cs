@@ -12,7 +12,7 @@ public static class ExistingModelPatch{
  /// The Reader pass rejects duplicate keys, trailing text, a non-object root and nesting past 48
  /// before the serializer ever sees the text.
  /// </summary>
- public static Dictionary<string,object> Object(string text){new Reader(text).Root();var p=new JavaScriptSerializer{MaxJsonLength=1048576,RecursionLimit=64};return p.DeserializeObject(text.TrimStart('\uFEFF')) as Dictionary<string,object>;}
+ public static Dictionary<string,object> Object(string text){new Reader(text).Root();var serializer=new JavaScriptSerializer{MaxJsonLength=1048576,RecursionLimit=64};return serializer.DeserializeObject(text.TrimStart('\uFEFF')) as Dictionary<string,object>;}
  /// <summary>
  /// If the entry already equals the serialized local helper text exactly, the input is returned
  /// unchanged, so repeated runs are no-ops. Otherwise only the exact known remote shape (type, url,

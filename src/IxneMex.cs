@@ -20,8 +20,8 @@ namespace IxneMex
         /// </summary>
         public static string ConfigDirectory()
         {
-            string x = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            return Path.Combine(string.IsNullOrWhiteSpace(x) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config") : x, "opencode");
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            return Path.Combine(string.IsNullOrWhiteSpace(configHome) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config") : configHome, "opencode");
         }
         /// <summary>
         /// Installs every embedded resource under the common prefix, with the prefix removed, as a
@@ -73,10 +73,10 @@ namespace IxneMex
             string[] parts = path.Replace('\\', '/').Split('/');
             foreach (string part in parts)
             {
-                string lower = part.Split('.')[0].ToUpperInvariant();
+                string stem = part.Split('.')[0].ToUpperInvariant();
                 if (part.Length == 0 || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ")
-                    || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || lower == "CON" || lower == "PRN"
-                    || lower == "AUX" || lower == "NUL" || Regex.IsMatch(lower, "^(COM|LPT)[0-9]$"))
+                    || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || stem == "CON" || stem == "PRN"
+                    || stem == "AUX" || stem == "NUL" || Regex.IsMatch(stem, "^(COM|LPT)[0-9]$"))
                     throw new InvalidOperationException("Недопустимый путь навыка.");
             }
             return path.Replace('/', Path.DirectorySeparatorChar);
@@ -193,10 +193,10 @@ namespace IxneMex
             // Sorting makes the rendered block depend only on the set of skills. An unchanged
             // install then reproduces the same block and skips the catalog write.
             state.Skills.Sort(StringComparer.Ordinal); state.InstalledFiles.Sort(StringComparer.Ordinal);
-            string existing = ""; byte[] original_agents = null;
+            string existing = ""; byte[] originalAgents = null;
             try
             {
-                if (File.Exists(agents)) { original_agents = File.ReadAllBytes(agents); existing = new UTF8Encoding(false, true).GetString(original_agents); }
+                if (File.Exists(agents)) { originalAgents = File.ReadAllBytes(agents); existing = new UTF8Encoding(false, true).GetString(originalAgents); }
             }
             catch (DecoderFallbackException) { throw new InvalidOperationException("AGENTS.md должен быть UTF-8; исходный файл сохранён."); }
             // The markers must either both be absent or appear exactly once each, with begin
@@ -263,7 +263,7 @@ namespace IxneMex
                 pendingCatalog = original;
             else
                 WriteSnapshot(catalog, pendingCatalog, original, null);
-            WriteSnapshot(agents, new UTF8Encoding(false).GetBytes(updated), original_agents, null);
+            WriteSnapshot(agents, new UTF8Encoding(false).GetBytes(updated), originalAgents, null);
             if (afterAgents != null) afterAgents();
             state.PreviousSection = versionedSection;
             state.PendingSection = null;

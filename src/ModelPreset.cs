@@ -89,7 +89,7 @@ namespace IxneMex
         public static bool TryPrepareFreshDesktopDefaults(string directory)
         {
             try { PrepareDesktopDefaults(directory); return true; }
-            catch (InvalidOperationException ignored) { if (ignored.Message == "PRESET_DESKTOP_NOT_FRESH") return false; throw; }
+            catch (InvalidOperationException failure) { if (failure.Message == "PRESET_DESKTOP_NOT_FRESH") return false; throw; }
         }
         private static string DesiredConfiguration(string original)
         {
