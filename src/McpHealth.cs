@@ -42,8 +42,7 @@ namespace IxneMex {
 
         static async Task Bounded(Task task, CancellationToken cancel) {
             var stop = new TaskCompletionSource<bool>();
-            Action stopForCancel = () => stop.TrySetResult(true);
-            using (cancel.Register(stopForCancel)) {
+            using (cancel.Register(() => stop.TrySetResult(true))) {
                 Task finished = await Task.WhenAny(task, stop.Task).ConfigureAwait(false);
                 // On cancellation the buffering task keeps running; its fault is observed so it
                 // does not surface as an unobserved exception.

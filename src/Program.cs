@@ -32,7 +32,7 @@ namespace IxneMex
             Application.SetCompatibleTextRenderingDefault(false);
             if(args.Length==2&&args[0]=="--render-preview")
             {
-                using(var preview=new MainForm((ISetupSystem)null))
+                using(var preview=new MainForm(null))
                 {
                     // The form is shown at zero opacity so DrawToBitmap has a laid-out window
                     // without it becoming visible.

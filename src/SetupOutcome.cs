@@ -20,7 +20,7 @@ namespace IxneMex {
     public static string Describe(string stage, Exception ex) {
       // A preset code is added only when the message is an InvalidOperationException text matching
       // PRESET_ followed by capitals and underscores.
-      var cause=ex as InvalidOperationException; var suffix=cause!=null && Regex.IsMatch(ex.Message,"^PRESET_[A-Z_]+$")?":"+ex.Message:"";
+      var suffix=ex is InvalidOperationException && Regex.IsMatch(ex.Message,"^PRESET_[A-Z_]+$")?":"+ex.Message:"";
       // The result looks like "stage:IOException:0x80070005", which a user can copy into a report.
       return stage+":"+ex.GetType().Name+":0x"+ex.HResult.ToString("X8")+suffix;
     }
