@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace IxneMex {
   public sealed class SkillsDialog : Form {
-    private readonly CheckBox[] choices = new CheckBox[5];
+    private readonly CheckBox[] choices = new CheckBox[ProfilePack.Ids.Length];
     private readonly Button install = new SilverButton(), skip = new Button(), chooseFolder = new Button();
     private readonly Dictionary<string, string> targets = new Dictionary<string, string>();
     private string failedProfile;
@@ -23,8 +23,8 @@ namespace IxneMex {
       var intro = new Label { Text = "OpenCode уже готов. Выберите навыки: они станут доступны во всех проектах. Добавим рабочие папки с материалами. Это необязательно.", ForeColor = SilverPalette.Muted };
       var body = new Panel { AutoScroll = true, BackColor = SilverPalette.Background };
       var descriptions = new[] { "Код, поиск ошибок и работа с репозиториями.", "Таблицы, расчёты и проверка данных.", "Интерфейсы, графика и презентации.", "Планы, задачи и рабочие документы.", "Сценарии и подготовка видеопроектов." };
-      var desc = new Label[5];
-      for (var i = 0; i < 5; i++) { choices[i] = new SilverCheckBox { Text = ProfilePack.Labels[i], ForeColor = SilverPalette.Ink, Font = new Font(BrandFont.Family, 11F, FontStyle.Bold), Name = ProfilePack.Ids[i], Checked = false, AutoSize=false }; desc[i] = new Label { Text = descriptions[i], ForeColor = SilverPalette.Muted, Font = new Font(BrandFont.Family, 9F) }; body.Controls.Add(choices[i]); body.Controls.Add(desc[i]); choices[i].CheckedChanged += (s,e)=>install.Enabled=!busy && choices.Any(c=>c.Checked); }
+      var desc = new Label[choices.Length];
+      for (var i = 0; i < choices.Length; i++) { choices[i] = new SilverCheckBox { Text = ProfilePack.Labels[i], ForeColor = SilverPalette.Ink, Font = new Font(BrandFont.Family, 11F, FontStyle.Bold), Name = ProfilePack.Ids[i], Checked = false, AutoSize=false }; desc[i] = new Label { Text = descriptions[i], ForeColor = SilverPalette.Muted, Font = new Font(BrandFont.Family, 9F) }; body.Controls.Add(choices[i]); body.Controls.Add(desc[i]); choices[i].CheckedChanged += (s,e)=>install.Enabled=!busy && choices.Any(c=>c.Checked); }
       install.Text = "Установить выбранные"; install.Enabled = false; install.Font = new Font(BrandFont.Family, 10F, FontStyle.Bold);
       skip.Text = "Пропустить"; skip.FlatStyle = FlatStyle.Flat; skip.FlatAppearance.BorderColor = SilverPalette.Border; skip.ForeColor = SilverPalette.Ink;
       result.ForeColor = SilverPalette.Muted; result.Font = new Font(BrandFont.Family, 9F); result.Text = "Ничего не выбрано. Можно пропустить и добавить навыки позже.";
@@ -34,7 +34,7 @@ namespace IxneMex {
         if(busy || !choices.Any(c=>c.Checked)) return; busy=true; chooseFolder.Visible=false; install.Enabled=skip.Enabled=false; foreach(var c in choices) c.Enabled=false; result.Text="Добавляем выбранные навыки…"; var ok=true;
         // Profiles already in the completed set are skipped, so a retry installs only the ones
         // that failed or were not yet reached.
-        foreach(var i in Enumerable.Range(0,5).Where(i=>choices[i].Checked && !completed.Contains(ProfilePack.Ids[i]))){
+        foreach(var i in Enumerable.Range(0,choices.Length).Where(i=>choices[i].Checked && !completed.Contains(ProfilePack.Ids[i]))){
           // A folder picked for this profile replaces the default target; the profile counts as
           // completed only after prepare returns without throwing.
           try { var target=targets.TryGetValue(ProfilePack.Ids[i], out var custom)?custom:ProfilePack.DefaultTarget(ProfilePack.Ids[i]); await prepare(ProfilePack.Ids[i], target); completed.Add(ProfilePack.Ids[i]); }
@@ -79,7 +79,7 @@ namespace IxneMex {
         var resultBottom=chooseFolder.Visible?chooseFolder.Top-px(8):install.Top-px(8); var resultH=px(compact?50:70); result.SetBounds(m,resultBottom-resultH,w,resultH);
         // Rows are 64 scaled pixels apart. Widths leave room for the vertical scrollbar so the
         // checkbox text is not covered by it.
-        body.SetBounds(m,intro.Bottom+px(12),w,Math.Max(px(30),result.Top-intro.Bottom-px(24))); for(var i=0;i<5;i++){ choices[i].SetBounds(0,i*px(64),w-SystemInformation.VerticalScrollBarWidth-2,px(28)); desc[i].SetBounds(px(24),i*px(64)+px(30),w-px(24)-SystemInformation.VerticalScrollBarWidth-2,px(30)); } body.AutoScrollMinSize=new Size(0,px(320));
+        body.SetBounds(m,intro.Bottom+px(12),w,Math.Max(px(30),result.Top-intro.Bottom-px(24))); for(var i=0;i<choices.Length;i++){ choices[i].SetBounds(0,i*px(64),w-SystemInformation.VerticalScrollBarWidth-2,px(28)); desc[i].SetBounds(px(24),i*px(64)+px(30),w-px(24)-SystemInformation.VerticalScrollBarWidth-2,px(30)); } body.AutoScrollMinSize=new Size(0,px(320));
       };
       // After a resize the failed profile is scrolled back into view, so it stays visible after a
       // reflow.
