@@ -40,7 +40,7 @@ namespace IxneMex
         }
         public static string VideoConfig(string helper)
         {
-            var s=new JavaScriptSerializer();return s.Serialize(new { mcp=new { alretia=new { type="local", command=new[]{helper,"mcp"}, enabled=true, environment=new System.Collections.Generic.Dictionary<string,string>{{"PSModulePath",""},{"ALRETIA_TOKEN_STORAGE","file"}}, timeout=60000 } } });
+            return new JavaScriptSerializer().Serialize(new { mcp=new { alretia=new { type="local", command=new[]{helper,"mcp"}, enabled=true, environment=new System.Collections.Generic.Dictionary<string,string>{{"PSModulePath",""},{"ALRETIA_TOKEN_STORAGE","file"}}, timeout=60000 } } });
         }
         public static bool Prepare(string id,string target)
         {

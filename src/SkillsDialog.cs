@@ -67,7 +67,7 @@ namespace IxneMex {
       Action layout=delegate {
         // Below 480 scaled pixels of height the fonts and margins shrink so that all five choices
         // and the buttons stay visible.
-        var c=ClientSize; var compact=c.Height < px(480); var replaced=new[]{title.Font,intro.Font}; title.Font=new Font(BrandFont.Family,compact?14F:19F,FontStyle.Bold); intro.Font=new Font(BrandFont.Family,compact?9F:10F);
+        var compact=ClientSize.Height < px(480); var replaced=new[]{title.Font,intro.Font}; title.Font=new Font(BrandFont.Family,compact?14F:19F,FontStyle.Bold); intro.Font=new Font(BrandFont.Family,compact?9F:10F);
         // The replaced fonts are released; intro's first one is the form's own, which stays.
         foreach(var f in replaced) if(f!=Font) f.Dispose();
         // Label height is measured with word wrap at the current width, plus a small gap, so long
