@@ -103,7 +103,6 @@ namespace IxneMex
                     if (drop == 0 && side >= px(96)) Put(mark, m + (leftW - side) / 2, top + (y - Gap() - top - side) / 2, side, side);
                     left = y - Gap() >= top;
                 }
-                foreach (var c in modelBadges) plan.Remove(c);
                 if (!started() && Card(rx, rw, top, bottom, true)) return left;
                 foreach (var c in modelBadges) plan.Remove(c);
                 return Card(rx, rw, top, bottom, false) && left;
